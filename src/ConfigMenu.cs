@@ -47,11 +47,12 @@ namespace ModMenu
             get { return IsOpen || Time.frameCount <= _suppressFrame; }
         }
 
-        internal static void Toggle()
+        internal void Toggle()
         {
             if (IsOpen)
             {
                 Close();
+                SaveUnsaved();
                 return;
             }
 
