@@ -63,8 +63,9 @@ namespace ModMenu
                 BepInPlugin inFolder = offered.ContainsKey(guid) ? offered[guid] : null;
                 string running = loaded == null ? "none is running" : "v" + loaded + " is running";
 
-                // One finding a mod: the newest version wins.
-                if (inFolder != null && inFolder.Version > Newest(loaded, inProfile?.Version))
+                // One finding a mod: the newest version wins. CompareTo, as the game's runtime
+                // throws on comparing with a null version.
+                if (inFolder != null && inFolder.Version.CompareTo(Newest(loaded, inProfile?.Version)) > 0)
                     findings.Add(new Finding
                     {
                         Guid = guid,

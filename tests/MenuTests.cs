@@ -86,6 +86,7 @@ namespace ModMenu.Tests
             Key(KeyCode.F1);
             int general = Shown.IndexOf(" General\n"), combat = Shown.IndexOf(" Combat\n"), keys = Shown.IndexOf(" Keys\n");
             Assert.True(general > 0 && general < combat && combat < keys, Shown);
+            Assert.DoesNotContain("1 - General", Shown);
             Assert.DoesNotContain("Secret", Shown);
             Assert.DoesNotContain("Health regained", Shown);
             Act("hover", "Max HP Regen");
