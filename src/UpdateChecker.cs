@@ -71,7 +71,7 @@ namespace ModMenu
                         Guid = guid,
                         Title = inFolder.Name,
                         Message = "v" + inFolder.Version + " is in " + folder + (inProfile == null ? "" : ", v" + inProfile.Version + " in your Gale profile") +
-                                  "; " + running + ". Add it to your Gale profile.",
+                                  "; " + running + ". Add it to your Gale profile."
                     });
                 else if (inProfile != null && (loaded == null || inProfile.Version > loaded))
                     findings.Add(new Finding
