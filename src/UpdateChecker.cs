@@ -52,7 +52,7 @@ namespace ModMenu
 
             string folder = Plugin.ModsFolder.Value;
             var installed = Read(Paths.PluginPath);
-            var offered = !string.IsNullOrWhiteSpace(folder) && Directory.Exists(folder) ? Read(folder) : new Dictionary<string, BepInPlugin>();
+            var offered = string.IsNullOrWhiteSpace(folder) ? new Dictionary<string, BepInPlugin>() : Read(folder);
 
             var findings = new List<Finding>();
             foreach (string guid in installed.Keys.Union(offered.Keys))
