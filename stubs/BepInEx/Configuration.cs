@@ -229,11 +229,6 @@ namespace BepInEx.Configuration
 
         public KeyCode MainKey { get; }
 
-        public IEnumerable<KeyCode> Modifiers
-        {
-            get { return _modifiers; }
-        }
-
         public override bool Equals(object obj)
         {
             var other = obj as KeyboardShortcut;

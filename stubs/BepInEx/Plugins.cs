@@ -40,21 +40,19 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; set; }
         public BaseUnityPlugin Instance { get; set; }
-        public string Location { get; set; }
     }
 
     public static class Paths
     {
-        public static string BepInExRootPath { get; private set; }
         public static string ConfigPath { get; private set; }
         public static string PluginPath { get; private set; }
 
         // The host points BepInEx at a game folder.
         public static void SetGameFolder(string folder)
         {
-            BepInExRootPath = Path.Combine(Path.GetFullPath(folder), "BepInEx");
-            ConfigPath = Path.Combine(BepInExRootPath, "config");
-            PluginPath = Path.Combine(BepInExRootPath, "plugins");
+            string root = Path.Combine(Path.GetFullPath(folder), "BepInEx");
+            ConfigPath = Path.Combine(root, "config");
+            PluginPath = Path.Combine(root, "plugins");
         }
     }
 }
@@ -76,7 +74,7 @@ namespace BepInEx.Bootstrap
                 {
                     var metadata = type.GetCustomAttribute<BepInPlugin>();
                     if (metadata == null || PluginInfos.ContainsKey(metadata.GUID)) continue;
-                    var info = new PluginInfo { Metadata = metadata, Location = assembly.Location };
+                    var info = new PluginInfo { Metadata = metadata };
                     PluginInfos[metadata.GUID] = info;
                     info.Instance = (BaseUnityPlugin)new GameObject(metadata.Name).AddComponent(type);
                 }

@@ -35,11 +35,10 @@ public class ZInput
 public static class ZCursor
 {
     public static CursorLockMode LockState;
-    public static bool Visible = true;
 
+    // Nothing is drawn, so only the lock state is kept.
     public static void Show()
     {
-        Visible = true;
     }
 }
 
@@ -50,12 +49,11 @@ public class GameCamera : MonoBehaviour
         UpdateMouseCapture();
     }
 
-    // In play the cursor is locked and hidden.
+    // In play the cursor is locked.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateMouseCapture()
     {
         ZCursor.LockState = CursorLockMode.Locked;
-        ZCursor.Visible = false;
     }
 }
 
