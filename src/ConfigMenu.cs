@@ -560,7 +560,7 @@ namespace ModMenu
         {
             if (_bindableKeys == null)
                 _bindableKeys = ((KeyCode[])Enum.GetValues(typeof(KeyCode)))
-                    .Where(k => k != KeyCode.None && k != KeyCode.Mouse0 && k != KeyCode.Mouse1 && (int)k < 330).Distinct().ToArray();
+                    .Where(k => k != KeyCode.None && k != KeyCode.Mouse0 && k != KeyCode.Mouse1 && k < KeyCode.JoystickButton0).Distinct().ToArray();
 
             // Esc cancels without changing the binding. Because Update returns right after this
             // call, the same Esc does not also close the menu. The stored frame keeps the game's

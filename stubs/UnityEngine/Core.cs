@@ -34,7 +34,7 @@ namespace UnityEngine
         }
     }
 
-    // Unity's numeric values: the plug-in compares them ((int)k < 330).
+    // Unity's numeric values: the plug-in compares them (k < KeyCode.JoystickButton0).
     public enum KeyCode
     {
         None = 0, Escape = 27,
