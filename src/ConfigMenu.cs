@@ -457,7 +457,7 @@ namespace ModMenu
             int index = Array.IndexOf(values, entry.BoxedValue);
             if (GUILayout.Button("<", GUILayout.Width(28)) && values.Length > 0)
                 entry.BoxedValue = values.GetValue(index <= 0 ? values.Length - 1 : index - 1);
-            GUILayout.Box((entry.BoxedValue)?.ToString() ?? "", GUILayout.ExpandWidth(true));
+            GUILayout.Box(entry.BoxedValue?.ToString() ?? "", GUILayout.ExpandWidth(true));
             if (GUILayout.Button(">", GUILayout.Width(28)) && values.Length > 0)
                 entry.BoxedValue = values.GetValue((index + 1) % values.Length);
         }
@@ -519,7 +519,7 @@ namespace ModMenu
                 _textBuffers[entry] = text;
                 // A comma is read as a decimal point, so "0,5" and "0.5" both give 0.5. Text that
                 // does not parse stays in the box and leaves the value unchanged.
-                if (double.TryParse(text.Replace(',', '.'), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out double parsed))
+                if (double.TryParse(text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double parsed))
                     SetNumber(entry, parsed);
             }
         }
