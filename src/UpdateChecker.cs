@@ -57,8 +57,7 @@ namespace ModMenu
             var findings = new List<Finding>();
             foreach (string guid in installed.Keys.Union(offered.Keys))
             {
-                PluginInfo info;
-                Version loaded = Chainloader.PluginInfos.TryGetValue(guid, out info) ? info.Metadata.Version : null;
+                Version loaded = Chainloader.PluginInfos.TryGetValue(guid, out PluginInfo info) ? info.Metadata.Version : null;
                 BepInPlugin inProfile = installed.ContainsKey(guid) ? installed[guid] : null;
                 BepInPlugin inFolder = offered.ContainsKey(guid) ? offered[guid] : null;
                 string running = loaded == null ? "none is running" : "v" + loaded + " is running";
@@ -114,9 +113,8 @@ namespace ModMenu
                             if (attribute.AttributeType.FullName != typeof(BepInPlugin).FullName) continue;
                             var args = attribute.ConstructorArguments.Select(a => (string)a.Value).ToArray();
                             var metadata = new BepInPlugin(args[0], args[1], args[2]);
-                            BepInPlugin known;
                             if (Plugin.IsBrilezoMod(new PluginInfo { Metadata = metadata }) &&
-                                (!found.TryGetValue(metadata.GUID, out known) || metadata.Version > known.Version))
+                                (!found.TryGetValue(metadata.GUID, out BepInPlugin known) || metadata.Version > known.Version))
                                 found[metadata.GUID] = metadata;
                         }
                     }

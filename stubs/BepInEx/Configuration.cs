@@ -46,8 +46,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description)
         {
             var entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, description);
-            string text;
-            if (_stored.TryGetValue(section + "\n" + key, out text))
+            if (_stored.TryGetValue(section + "\n" + key, out string text))
             {
                 try
                 {
